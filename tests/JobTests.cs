@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using EngineRatioScanner;
 using Xunit;
 using static Game;
 
