@@ -55,7 +55,9 @@ public class JobTests
     [Fact]
     public void EngineRatioScanner_publishes_Ratios_when_ready()
     {
-        Assert.Equal(0, Program.Main(new[] { Write(Resources + Part("a", "LiquidFuel=0.9,Oxidizer=1.1") + Part("b", "Unknown=2")) }));
+        string root = Write(Resources + Part("a", "LiquidFuel=0.9,Oxidizer=1.1") + Part("b", "Unknown=2"));
+        Assert.Equal(0, Program.Main(new[] { root }));
+        System.IO.Directory.Delete(root, true);
 
         Assert.True(EngineRatioScanner.EngineRatioScanner.IsReady);
         var ratios = EngineRatioScanner.EngineRatioScanner.Ratios;
