@@ -13,12 +13,10 @@ namespace EngineRatioScanner
     {
         void Start()
         {
-            string ver = "n/a";
-
             AssemblyTitleAttribute titleAttribute = (AssemblyTitleAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute), false);
             // Falls back to a fixed text when the assembly has no title attribute.
             string title = titleAttribute?.Title ?? "TitleNotAvailable";
-            ver = Assembly.GetExecutingAssembly().FullName ?? "VersionNotAvailable";
+            string ver = Assembly.GetExecutingAssembly().FullName ?? "VersionNotAvailable";
             Debug.Log($"[{title}] Version {ver}");
         }
     }
