@@ -162,7 +162,7 @@ namespace EngineRatioScanner
         /// <summary>
         /// G12 invariant formatting, used for liters and density in the log.
         /// </summary>
-        private static string F(double value)
+        private static string ValueText(double value)
         {
             return value.ToString("G12", CultureInfo.InvariantCulture);
         }
@@ -427,9 +427,9 @@ namespace EngineRatioScanner
                     && !double.IsInfinity(r.density);
                 if (f.Known) f.Density = r.density;
                 if (!f.Known) Warn("Unknown density for " + f.Name);
-                Log("  " + f.Name + ": " + F(f.Liters) + " L/unit"
+                Log("  " + f.Name + ": " + ValueText(f.Liters) + " L/unit"
                     + (estimated ? " (fallback)" : "")
-                    + "; density=" + (f.Known ? F(f.Density) + " t/unit" : "unknown"));
+                    + "; density=" + (f.Known ? ValueText(f.Density) + " t/unit" : "unknown"));
             }
             var totalUnits = fuels.Sum(f => f.Ratio);
             double totalVolume = fuels.Sum(f => f.Ratio * f.Liters);
